@@ -1,0 +1,12 @@
+using zalvatiaLog;
+using galbeVex;
+
+namespace lanmeNex
+{
+    /// <summary>
+    /// Declares no members; nothing here acquires or releases a lock.
+    /// </summary>
+    public class LockDB
+    {
+    }
+}

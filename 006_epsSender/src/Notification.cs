@@ -1,0 +1,6 @@
+namespace epsSender
+{
+    public class Notification
+    {
+    }
+}
