@@ -11,7 +11,16 @@ namespace epsLog
     DEBUG,
     INFO,
     WARNING,
-    ERROR
+    ERROR,
+    // The same levels under the names the callers write.
+    Debug = DEBUG,
+    Trace = DEBUG,
+    TRACE = DEBUG,
+    Verbose = DEBUG,
+    Info = INFO,
+    Success = INFO,
+    Warning = WARNING,
+    Error = ERROR
   }
   
   //---------------------------------------------------------------------

@@ -1,5 +1,5 @@
-using zalvatiaHelper;
-using zalvatiaLog;
+using epsHelper;
+using epsLog;
 using galbeVex;
 using lanmeNex;
 using Newtonsoft.Json;

@@ -1,4 +1,4 @@
-using zalvatiaHelper;
+using epsHelper;
 using galbeVex;
 using lanmeNex;
 using Newtonsoft.Json;
@@ -17,7 +17,7 @@ namespace ellaVia
         /// directory is.
         /// </summary>
         public static String TrcFile = AppDomain.CurrentDomain.BaseDirectory + @"Log\ellaVia.log";
-        public static zalvatiaLog.Log log = new zalvatiaLog.Log("ellaVia", TrcFile);
+        public static epsLog.Log log = new epsLog.Log("ellaVia", TrcFile);
         private static Settings settings = null;
         private static string sTitle = "";
         public struct RetMessage
@@ -50,11 +50,11 @@ namespace ellaVia
             sTitle = args[1];
             if (SendToCloud(new CloudLog(log, args[2], settings, sMySevirity, sTitle)))
             {
-                log.Write(zalvatiaLog.Severity.Info, "log message was sent to cloud successfully.");
+                log.Write(epsLog.Severity.Info, "log message was sent to cloud successfully.");
             }
             else
             {
-                log.Write(zalvatiaLog.Severity.Error, "Failed to send log message to cloud.");
+                log.Write(epsLog.Severity.Error, "Failed to send log message to cloud.");
             }
         }
         /// <summary>
@@ -86,13 +86,13 @@ namespace ellaVia
                 {
                     mySiteKey = "";
                 }
-                log.Write(zalvatiaLog.Severity.Info, "SendToCloud()");
+                log.Write(epsLog.Severity.Info, "SendToCloud()");
                 // The whole entry travels in the query string, so it is escaped. A long message
                 // makes the URL long. The dealer and customer keys are not escaped.
                 HttpWebRequest request = (HttpWebRequest)WebRequest.CreateHttp(Files.FirbaseApiProduction + "ClientLog"
                     + "?DealerKey=" + settings.DealerKey + "&CustomerKey=" + settings.CustomerKey
                     + "&SiteKey=" + mySiteKey + "&Log=" + Uri.EscapeDataString(cLogJson));
-                log.Write(zalvatiaLog.Severity.Debug, cLogJson);
+                log.Write(epsLog.Severity.Debug, cLogJson);
                 request.Credentials = CredentialCache.DefaultCredentials;
                 // Only the string "ERROR" counts as failure. A 999 code comes back as "999", so
                 // SendToCloud still returns true.

@@ -1,4 +1,4 @@
-using zalvatiaLog;
+using epsLog;
 using System;
 using System.Collections.Generic;
 using System.Linq;

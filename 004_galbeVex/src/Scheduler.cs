@@ -22,7 +22,7 @@ namespace galbeVex
             // LastRun starts 12 hours back, so an interval job with RunEvery up to 720 minutes is
             // due on its first check. For example, RunEvery 60 against 720 elapsed minutes gives
             // 0.
-            this.LastRun = DateTime.Now.AddHours(-12).ToString(zalvatiaHelper.Validator.DateTimeDigitFormat);
+            this.LastRun = DateTime.Now.AddHours(-12).ToString(epsHelper.Validator.DateTimeDigitFormat);
             this.ExePath = exePath;
             this.Arguments = args;
             RunTrigger =Trigger.ALWAYS;
@@ -34,7 +34,7 @@ namespace galbeVex
        public Scheduler ( string name, string exePath, string args, int runEvery,bool isMinutes)
         {
             this.Name = name;
-            this.LastRun = DateTime.Now.AddHours(-12).ToString(zalvatiaHelper.Validator.DateTimeDigitFormat);
+            this.LastRun = DateTime.Now.AddHours(-12).ToString(epsHelper.Validator.DateTimeDigitFormat);
             this.ExePath = exePath;
             this.Arguments = args;
             // RunTrigger is MINUTLY whatever isMinutes holds. This overload differs from the
@@ -48,7 +48,7 @@ namespace galbeVex
         public Scheduler(string name, string exePath, string args, int runEvery)
         {
             this.Name = name;
-            this.LastRun = DateTime.Now.AddHours(-12).ToString(zalvatiaHelper.Validator.DateTimeDigitFormat);
+            this.LastRun = DateTime.Now.AddHours(-12).ToString(epsHelper.Validator.DateTimeDigitFormat);
             this.ExePath = exePath;
             this.Arguments = args;
             RunTrigger = Trigger.HOURLY;
@@ -60,7 +60,7 @@ namespace galbeVex
         public Scheduler(string name, string exePath, string args, string runOnTime)
         {
             this.Name = name;
-            this.LastRun = DateTime.Now.AddHours(-12).ToString(zalvatiaHelper.Validator.DateTimeDigitFormat);
+            this.LastRun = DateTime.Now.AddHours(-12).ToString(epsHelper.Validator.DateTimeDigitFormat);
             this.ExePath = exePath;
             this.Arguments = args;
             RunTrigger = Trigger.DAILY;
@@ -74,7 +74,7 @@ namespace galbeVex
         public Scheduler(string name, string exePath, string args, string runOnTime, string runOnWeek)
         {
             this.Name = name;
-            this.LastRun = DateTime.Now.AddHours(-12).ToString(zalvatiaHelper.Validator.DateTimeDigitFormat);
+            this.LastRun = DateTime.Now.AddHours(-12).ToString(epsHelper.Validator.DateTimeDigitFormat);
             this.ExePath = exePath;
             this.Arguments = args;
             RunTrigger = Trigger.WEEKLY;
@@ -86,7 +86,7 @@ namespace galbeVex
         public Scheduler(string name, string exePath, string args, int runOnDay,string runOnTime)
         {
             this.Name = name;
-            this.LastRun = DateTime.Now.AddHours(-12).ToString(zalvatiaHelper.Validator.DateTimeDigitFormat);
+            this.LastRun = DateTime.Now.AddHours(-12).ToString(epsHelper.Validator.DateTimeDigitFormat);
             this.ExePath = exePath;
             this.Arguments = args;
             // RunEvery is not set here, so it stays at its default of 0.
@@ -300,7 +300,7 @@ namespace galbeVex
                 {
                     // LastRun must match DateTimeDigitFormat exactly. A null provider means the
                     // current culture is used.
-                    lastDT = DateTime.ParseExact(LastRun, zalvatiaHelper.Validator.DateTimeDigitFormat,null);
+                    lastDT = DateTime.ParseExact(LastRun, epsHelper.Validator.DateTimeDigitFormat,null);
                 }
                 catch (Exception ex)
                 {
@@ -331,7 +331,7 @@ namespace galbeVex
                 DateTime lastDT = DateTime.Now;
                 try
                 {
-                    lastDT = DateTime.ParseExact(LastRun, zalvatiaHelper.Validator.DateTimeDigitFormat, null);
+                    lastDT = DateTime.ParseExact(LastRun, epsHelper.Validator.DateTimeDigitFormat, null);
                 }
                 catch (Exception ex)
                 {

@@ -66,10 +66,10 @@ namespace galbeVex
             // Four slots indexed by Listener, Info, Status and Alive; these enum values must stay
             // inside 0 to 3.
             SchedulerTasks = new Scheduler[4];
-            SchedulerTasks[(int)TaskTypeEnum.Listener] = new Scheduler("Listener EXE", zalvatiaHelper.Files.ExeListener);
-            SchedulerTasks[(int)TaskTypeEnum.Info] = new Scheduler("Send Printer Info", zalvatiaHelper.Files.ExePrnInfo, Arguments.Info.ToString(), 720);
-            SchedulerTasks[(int)TaskTypeEnum.Status] = new Scheduler("Send Printer Status", zalvatiaHelper.Files.ExePrnInfo, Arguments.Status.ToString(), 60);
-            SchedulerTasks[(int)TaskTypeEnum.Alive] = new Scheduler("Send Client Alive", zalvatiaHelper.Files.ExeSender, Arguments.Signal.ToString(), 60, true);
+            SchedulerTasks[(int)TaskTypeEnum.Listener] = new Scheduler("Listener EXE", epsHelper.Files.ExeListener, Arguments.Listener.ToString());
+            SchedulerTasks[(int)TaskTypeEnum.Info] = new Scheduler("Send Printer Info", epsHelper.Files.ExePrnInfo, Arguments.Info.ToString(), 720);
+            SchedulerTasks[(int)TaskTypeEnum.Status] = new Scheduler("Send Printer Status", epsHelper.Files.ExePrnInfo, Arguments.Status.ToString(), 60);
+            SchedulerTasks[(int)TaskTypeEnum.Alive] = new Scheduler("Send Client Alive", epsHelper.Files.ExeSender, Arguments.Signal.ToString(), 60, true);
 
             ProxySettings = new Proxy();
             ProxySettings.Init();

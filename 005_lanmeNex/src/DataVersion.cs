@@ -1,5 +1,5 @@
 using System;
-using zalvatiaLog;
+using epsLog;
 
 namespace lanmeNex
 {

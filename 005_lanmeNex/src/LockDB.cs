@@ -1,4 +1,4 @@
-using zalvatiaLog;
+using epsLog;
 using galbeVex;
 
 namespace lanmeNex

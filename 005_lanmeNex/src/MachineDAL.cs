@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using zalvatiaLog;
+using epsLog;
 using galbeVex;
 
 namespace lanmeNex

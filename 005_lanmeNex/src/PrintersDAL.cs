@@ -7,14 +7,14 @@ using System.IO;
 using System.Web.Script;
 using System.Web.Script.Serialization;
 using entPrintersBL = galbeVex;
-using zalvatiaFiles = zalvatiaHelper.Files;
-using secure = zalvatiaHelper.Secure;
+using zalvatiaFiles = epsHelper.Files;
+using secure = epsHelper.Secure;
 
 namespace lanmeNex
 {
     public class PrintersDAL : INotifyPropertyChanged
     {
-        zalvatiaLog.Log log;
+        epsLog.Log log;
         /// <summary>
         /// Static, so every instance in the process shares one lock over both files. It does not
         /// coordinate with other processes.
@@ -42,12 +42,12 @@ namespace lanmeNex
                 OnPropertyChanged("Notify");
             }
         }
-        public PrintersDAL(zalvatiaLog.Log log)
+        public PrintersDAL(epsLog.Log log)
         {
             // The log is used immediately and in every method, so it must not be null.
             this.log = log;
             
-            log.Write(zalvatiaLog.Severity.Debug, "PrintersDAL(Log log) ... ");
+            log.Write(epsLog.Severity.Debug, "PrintersDAL(Log log) ... ");
         }
 
         /// <summary>
@@ -62,20 +62,20 @@ namespace lanmeNex
             int WaitingTime = 250; 
             try
             {
-                log.Write(zalvatiaLog.Severity.Verbose, "SavePrinters(printers) [retry=" + retry.ToString() + "]");
+                log.Write(epsLog.Severity.Verbose, "SavePrinters(printers) [retry=" + retry.ToString() + "]");
                 
                 String printersJson = "";
                 String passStr;
                 try
                 {
-                    log.Write(zalvatiaLog.Severity.Debug, "Serialize(printers)");
+                    log.Write(epsLog.Severity.Debug, "Serialize(printers)");
                     
                     JavaScriptSerializer better = new JavaScriptSerializer();
                     printersJson = better.Serialize(printers);
 
                     if ((printersJson == null) || String.IsNullOrWhiteSpace(printersJson))
                     {
-                        log.Write(zalvatiaLog.Severity.Debug, "printersJson is NULL");
+                        log.Write(epsLog.Severity.Debug, "printersJson is NULL");
                         throw new InvalidOperationException("Printers[] Invalid Json format.");
                     }
                 }
@@ -99,7 +99,7 @@ namespace lanmeNex
                     {
                         outputFile.Write(passStr);
                     }
-                    log.Write(zalvatiaLog.Severity.Info, "Printers saved successfully");
+                    log.Write(epsLog.Severity.Info, "Printers saved successfully");
                     return true;
                 }
                 finally
@@ -114,7 +114,7 @@ namespace lanmeNex
                 if (retry > 0)
                 {
                     Thread.Sleep(WaitingTime);
-                    log.Write(zalvatiaLog.Severity.Info, "Retry SavePrinters(printers) ...");
+                    log.Write(epsLog.Severity.Info, "Retry SavePrinters(printers) ...");
                     // Retry count includes the first attempt. With retry=3 there are at most 3
                     // writes and 2 waits of 250 ms (500 ms total). Retry <= 1 gives a single
                     // attempt.
@@ -141,7 +141,7 @@ namespace lanmeNex
             }
             catch
             {
-                log.Write(zalvatiaLog.Severity.Warning, "Unable to delete existing file " + zalvatiaFiles.DbPrintersKept);
+                log.Write(epsLog.Severity.Warning, "Unable to delete existing file " + zalvatiaFiles.DbPrintersKept);
             }
         }
         /// <summary>
@@ -163,7 +163,7 @@ namespace lanmeNex
             }
             catch
             {
-                log.Write(zalvatiaLog.Severity.Warning, "Unable to delete existing file " + zalvatiaFiles.DbPrintersKept);
+                log.Write(epsLog.Severity.Warning, "Unable to delete existing file " + zalvatiaFiles.DbPrintersKept);
             }
         }
         
@@ -174,12 +174,12 @@ namespace lanmeNex
         {
             int MaxTentatives = 3;
 
-            log.Write(zalvatiaLog.Severity.Debug, "Call PrintersDAL.GetPrinters()");
+            log.Write(epsLog.Severity.Debug, "Call PrintersDAL.GetPrinters()");
             // This check happens before locking. If the file vanishes before it is opened, the
             // exception is caught below and null is returned.
             if (!File.Exists(zalvatiaFiles.DbPrinters))
             {
-                log.Write(zalvatiaLog.Severity.Debug, "[" + zalvatiaFiles.DbPrinters + "] Does not exist!");
+                log.Write(epsLog.Severity.Debug, "[" + zalvatiaFiles.DbPrinters + "] Does not exist!");
                 return null;
             }
             else
@@ -204,7 +204,7 @@ namespace lanmeNex
                             // exception is logged by the outer catch, and null is returned.
                             if ((passStr == null) || String.IsNullOrWhiteSpace(passStr))
                             {
-                                log.Write(zalvatiaLog.Severity.Debug, "printersJson is NULL");
+                                log.Write(epsLog.Severity.Debug, "printersJson is NULL");
                                 throw new InvalidOperationException("Printer[] Invalid Json format.");
                             }
 
@@ -212,7 +212,7 @@ namespace lanmeNex
 
                             JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
                             entPrintersBL.Printer[] printerJsonList = jsonSerializer.Deserialize<entPrintersBL.Printer[]>(printersJson);
-                            log.Write(zalvatiaLog.Severity.Debug, "Printers was successfully deserialize");
+                            log.Write(epsLog.Severity.Debug, "Printers was successfully deserialize");
                             return printerJsonList;
                         }
                         finally
@@ -224,7 +224,7 @@ namespace lanmeNex
                     }
                     else
                     {
-                        log.Write(zalvatiaLog.Severity.Info, "Unable to read file [" + zalvatiaFiles.DbPrinters + "]");
+                        log.Write(epsLog.Severity.Info, "Unable to read file [" + zalvatiaFiles.DbPrinters + "]");
                     }
                    return null;
                   
@@ -249,10 +249,10 @@ namespace lanmeNex
             // null-on-failure rule.
             int MaxTentatives = 3;
             
-            log.Write(zalvatiaLog.Severity.Debug, "Call PrintersDAL.GetPrintersKept()");
+            log.Write(epsLog.Severity.Debug, "Call PrintersDAL.GetPrintersKept()");
             if (!File.Exists(zalvatiaFiles.DbPrintersKept))
             {
-                log.Write(zalvatiaLog.Severity.Debug, "[" + zalvatiaFiles.DbPrintersKept + "] Does not exist!");
+                log.Write(epsLog.Severity.Debug, "[" + zalvatiaFiles.DbPrintersKept + "] Does not exist!");
                 return null;
             }
             else
@@ -273,7 +273,7 @@ namespace lanmeNex
 
                             if ((passStr == null) || String.IsNullOrWhiteSpace(passStr))
                             {
-                                log.Write(zalvatiaLog.Severity.Debug, "printersJson is NULL");
+                                log.Write(epsLog.Severity.Debug, "printersJson is NULL");
                                 throw new InvalidOperationException("Printer[] Invalid Json format.");
                             }
 
@@ -281,7 +281,7 @@ namespace lanmeNex
 
                             JavaScriptSerializer jsonSerializer = new JavaScriptSerializer();
                             entPrintersBL.Printer[] printerJsonList = jsonSerializer.Deserialize<entPrintersBL.Printer[]>(printersJson);
-                            log.Write(zalvatiaLog.Severity.Debug, "Printers was successfully deserialize");
+                            log.Write(epsLog.Severity.Debug, "Printers was successfully deserialize");
                             return printerJsonList;
                         }
                         finally
@@ -291,7 +291,7 @@ namespace lanmeNex
                     }
                     else
                     {
-                        log.Write(zalvatiaLog.Severity.Info, "Unable to read file [" + zalvatiaFiles.DbPrintersKept + "]");
+                        log.Write(epsLog.Severity.Info, "Unable to read file [" + zalvatiaFiles.DbPrintersKept + "]");
                     }
                     return null;
 

@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using System.Net;
-using zalvatiaLog;
+using epsLog;
 using galbeVex;
 using System.Web.Script.Serialization;
-using zalvatiaHelper;
+using epsHelper;
 
 namespace lanmeNex
 {

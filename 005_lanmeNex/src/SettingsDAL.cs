@@ -1,5 +1,5 @@
-using zalvatiaHelper;
-using zalvatiaLog;
+using epsHelper;
+using epsLog;
 using galbeVex;
 using Microsoft.Win32;
 using System;
@@ -7,7 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
-using static zalvatiaHelper.Files;
+using static epsHelper.Files;
 
 namespace lanmeNex
 {
