@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 
 namespace epsHelper
@@ -12,7 +13,8 @@ namespace epsHelper
     {
         public enum FilePermission { Read, Write }
 
-        static string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+        // A host may give its folder without the closing separator.
+        static string BaseDirectory = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
 
         public static string DbSettings = BaseDirectory + "Settings.json";
         public static string DbPrinters = BaseDirectory + "Printers.db";
@@ -23,9 +25,9 @@ namespace epsHelper
         public static string ExePrnInfo = BaseDirectory + "epsPrnInfo.exe";
         public static string ExeSender = BaseDirectory + "epsSender.exe";
 
-        public static string FirbaseApiProduction = Url("https://functions.example/");
-        public static string FirbaseApiTesting = Url("https://functions-test.example/");
-        public static string FirebaseDbProduction = Url("https://sample-project.firebaseio.example/");
+        public static string FirbaseApiProduction => Url("https://functions.example/");
+        public static string FirbaseApiTesting => Url("https://functions-test.example/");
+        public static string FirebaseDbProduction => Url("https://sample-project.firebaseio.example/");
 
         /// <summary>
         /// The address with its scheme and host replaced by PRINTER_COUNTERS_SERVER when that is

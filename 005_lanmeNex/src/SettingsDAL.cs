@@ -451,9 +451,9 @@ namespace lanmeNex
 
             for (int i = 0; i < schedulerTasks.Length; i++)
             {
-                // The 32-bit view path is always read here, while SaveRegistry writes the native
-                // path.
-                schedulerTasks[i].LastRun = GetRegistryLastRun(schedulerTasks[i].ExePath, true);
+                // A 32-bit process reads the 32-bit view path, which is where its SaveRegistry
+                // writes; a 64-bit process reads the native path it writes.
+                schedulerTasks[i].LastRun = GetRegistryLastRun(schedulerTasks[i].ExePath, !Environment.Is64BitProcess);
             }
 
             return schedulerTasks;
@@ -590,8 +590,8 @@ namespace lanmeNex
 
                 RegistryKey key;
 
-                // Written only to the plain path; the reader in GetRegistryLastRun(Scheduler[])
-                // looks under WOW6432Node, which for a 32-bit process is the same location.
+                // Written only to the plain path; GetRegistryLastRun(Scheduler[]) reads it there,
+                // or under WOW6432Node, which for a 32-bit process is the same location.
                 key = Registry.LocalMachine.CreateSubKey("Software\\Fendalin\\LocalPrinterCounters");
                 key.SetValue(task.ExePath, task.LastRun);
                 key.Close();
