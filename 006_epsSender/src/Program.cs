@@ -219,7 +219,7 @@ namespace epsSender
                 log.Write(Severity.DEBUG, "SetPrinterProgress(" + printerMAC + ") ... ");
 
 
-                WebRequest request = HttpWebRequest.Create("https://functions.example/RefreshPrinterStarted?MacAddress=" + printerMAC);
+                WebRequest request = HttpWebRequest.Create(Files.Url("https://functions.example/RefreshPrinterStarted?MacAddress=") + printerMAC);
                 WebResponse response = request.GetResponse();
                 using (Stream dataStream = response.GetResponseStream())
                 {

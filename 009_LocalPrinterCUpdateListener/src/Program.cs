@@ -530,7 +530,7 @@ namespace LocalPrinterCUpdateListener
                 // A key that is blank after trimming is logged, and nothing is subscribed.
                 if (siteKey.Trim().Length > 0)
                 {
-                    var firebase = new FirebaseClient("https://sample-project.firebaseio.example/", null);
+                    var firebase = new FirebaseClient(epsHelper.Files.Url("https://sample-project.firebaseio.example/"), null);
                     var ListenerUpdateClient = new ListenChanges<String>();
                     FirebaseQuery FQuery = firebase.Child("UpdateClient/" + siteKey);
                     AddToLog("Listen to Path: UpdateClient/" + siteKey);
@@ -598,7 +598,7 @@ namespace LocalPrinterCUpdateListener
             AddToLog("CheckUncekckServerAlive");
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://us-central1-sample-project.cloudfunctions.example/" + CheckServer + "?SiteKey=" + SitKey);
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(epsHelper.Files.Url("https://us-central1-sample-project.cloudfunctions.example/") + CheckServer + "?SiteKey=" + SitKey);
                 req.Credentials = CredentialCache.DefaultCredentials;
                 var T = CheckRetMessage(req.GetResponse());
                 System.Threading.Thread.Sleep(200);

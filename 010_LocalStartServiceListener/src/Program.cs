@@ -202,7 +202,7 @@ namespace LocalStartServiceListener
                 // and lives for the rest of the process.
                 if (siteKey.Trim().Length > 0)
                 {
-                    Firebase.FirebaseClient client = new Firebase.FirebaseClient("https://restart-db.example/");
+                    Firebase.FirebaseClient client = new Firebase.FirebaseClient(epsHelper.Files.Url("https://restart-db.example/"));
                     //Listen to changes in "ClientRestart/Restarter/" + siteKey
 
                     AddToLog("Listen to Path: " + "ClientRestart/Restarter/" + siteKey);
@@ -358,7 +358,7 @@ namespace LocalStartServiceListener
             AddToLog("CheckClientAlive");
             try
             {
-                HttpWebRequest request = WebRequest.CreateHttp("https://restart-functions.example/ClientAlive?SiteKey=" + SitKey);
+                HttpWebRequest request = WebRequest.CreateHttp(epsHelper.Files.Url("https://restart-functions.example/ClientAlive?SiteKey=") + SitKey);
                 request.Credentials = System.Net.CredentialCache.DefaultCredentials;
                 // Get the response.  
                 string sRet = CheckRetMessage(request.GetResponse());
@@ -383,7 +383,7 @@ namespace LocalStartServiceListener
             AddToLog("SetClientServiceSatus");
             try
             {
-                HttpWebRequest request = WebRequest.CreateHttp("https://restart-functions.example/ClientRestart?SiteKey=" + SitKey + "&Status=" + sStatus);
+                HttpWebRequest request = WebRequest.CreateHttp(epsHelper.Files.Url("https://restart-functions.example/ClientRestart?SiteKey=") + SitKey + "&Status=" + sStatus);
                 request.Credentials = System.Net.CredentialCache.DefaultCredentials;
                 // Get the response.  
                 WebResponse response = request.GetResponse();

@@ -31,7 +31,7 @@ namespace PrinterCountersCommands
 
         static void Main(string[] args)
         {
-            ServerURL = "https://printer-counters.example/";
+            ServerURL = epsHelper.Files.Url("https://printer-counters.example/");
             sExePath = AppDomain.CurrentDomain.BaseDirectory;
 
             string progPathDir = sExePath + "Log";
