@@ -119,8 +119,8 @@ namespace epsListener
                     log.Write(Severity.Info, this.TableName + ".Printer " + obj.Key + " was refreshed.");
 
                     // The MAC is quoted only if it holds whitespace or a quote, e.g. AA:BB becomes
-                    // Progress AA:BB unchanged.
-                    var arguments = "Progress " + QuoteArgument(obj.Key);
+                    // SendProgress AA:BB unchanged.
+                    var arguments = Arguments.SendProgress + " " + QuoteArgument(obj.Key);
                     log.Write(epsLog.Severity.Debug, "Call epsSender (args: " + arguments + ")");
                     // epsSender runs before epsPrnInfo; the order of the two Files.Run calls is
                     // the order of the two helpers.
