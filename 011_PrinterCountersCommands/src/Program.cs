@@ -537,6 +537,16 @@ namespace PrinterCountersCommands
 
         public static void GetSitesKeys(string siteName)
         {
+            try
+            {
+                settings.Sites[0].Name = siteName;
+                settings = new lanmeNex.ServerDAL(new epsLog.Log("PrinterCountersCommands"), settings).ValidSettings(settings);
+                settingsDAL.Save(settings);
+            }
+            catch (Exception ex)
+            {
+                AddToLog("GetSitesKeys " + ex.Message);
+            }
         }
 
         public static bool SetReadSignal(string cus = "", string CurSiteKey = "")
