@@ -85,7 +85,7 @@ namespace LocalPCCheckNewVersion
                 foreach (string sFName in System.IO.Directory.GetFiles(sSrcPath, "*" + sExtention + ".*", System.IO.SearchOption.TopDirectoryOnly))
                 {
                     oVerFile = new VerFile();
-                    string sFNameExt = sFName.Substring(sFName.LastIndexOf('\\') + 1);
+                    string sFNameExt = Path.GetFileName(sFName);
                     // The extension is taken from the last dot, so for "A.B_NEWVER.dll" only
                     // ".dll" is kept and "A.B" becomes the target name.
                     string sExtSrc = sFName.Substring(sFName.LastIndexOf('.'));
