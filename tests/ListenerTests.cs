@@ -77,6 +77,18 @@ namespace PrinterCounters.Tests
                 cloud.WaitFor("GET /DownloadClientVersion?VersionKey=v5&SiteKey=K1");
             }
         }
+
+        [Fact]
+        public void AMissingSiteKeyIsFetchedBeforeListening()
+        {
+            using (var cloud = new Cloud())
+            {
+                Cloud.SaveSettings("U1", "", "", "");
+                cloud.Start("LocalPrinterCUpdateListener", "");
+                cloud.WaitFor("GET /CreateSite?");
+                cloud.WaitFor("GET /UpdateClient/SK-");
+            }
+        }
     }
 
     public class StartServiceListenerTests

@@ -119,14 +119,14 @@ namespace LocalPrinterCUpdateListener
 
         /// <summary>
         /// Uses only the first site's key and does not read the site argument. An empty key is
-        /// returned as the text "Site KEY Empty".
+        /// returned as "", which makes the callers fetch the keys.
         /// </summary>
         public static String GetSKey(String site) {
             String s = settings.Sites[0].SiteKey;
             if (s != "")
                 return s;
             else
-                return "Site KEY Empty";
+                return "";
 
         }
         /// <summary>
@@ -462,6 +462,7 @@ namespace LocalPrinterCUpdateListener
 
                 proc.Start();
                 proc.WaitForExit(20000);
+                settings = settingsDAL.GetSettings();
                 return true;
             }
             catch (Exception e)

@@ -94,8 +94,7 @@ namespace LocalStartServiceListener
             }
             while (sCurSite.Length == 0);
 
-            // GetSKey returns "Site KEY Empty" rather than "" when the key is blank, so this
-            // branch is taken only for an empty string that comes back some other way.
+            // A blank site key is fetched by the helper program first.
             if (GetSKey(sCurSite) == "")
             {
                 GetSitekey();
@@ -230,7 +229,7 @@ namespace LocalStartServiceListener
             if (sKey != "")
                 return sKey;
 
-            return "Site KEY Empty";
+            return "";
         }
         //-----------------------------------
         public static string getSiteName()
@@ -261,6 +260,7 @@ namespace LocalStartServiceListener
                 // The helper gets at most 20 s. After that, this method returns true even if the
                 // helper is still running or failed.
                 theProcess.WaitForExit(20 * 1000); // wait 20 seconds on process
+                settings = settingsDAL.GetSettings();
                 return true;
             }
             catch (Exception ex) { AddToLog("Exception FixSttings: " + ex.Message); return false; }
