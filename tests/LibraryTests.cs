@@ -177,6 +177,17 @@ namespace PrinterCounters.Tests
         }
     }
 
+    public class MachineDALTests
+    {
+        [Fact]
+        public void GivesThisMachinesNameMacAndAddress()
+        {
+            Assert.Equal(Environment.MachineName.Trim(), MachineDAL.MachineName);
+            Assert.Matches("^[0-9A-F]{12}$", MachineDAL.MacAddress);
+            Assert.Matches(@"^\d+\.\d+\.\d+\.\d+$", MachineDAL.IpAddress);
+        }
+    }
+
     public class PrintersDALTests
     {
         [Fact]
