@@ -130,17 +130,10 @@ namespace PrinterCounters.Tests
                 Directory.CreateDirectory(folder);
                 File.Copy("/bin/sh", Path.Combine(folder, "msiexec"));
                 Process.Start("chmod", "+x " + folder + "/msiexec").WaitForExit();
-                Process installer = cloud.Start(folder + "/msiexec", "-c \"sleep 30; :\" /i LocalPrinterCounters@KEY123@.msi");
-                try
-                {
-                    cloud.Run("PrinterCountersCommands", "_GET_AUTH_KEY_");
-                    Assert.Equal("KEY123", Saved().AuthKey);
-                    Assert.Equal("Customer 1", Saved().CustomerName);
-                }
-                finally
-                {
-                    installer.Kill();
-                }
+                cloud.Start(folder + "/msiexec", "-c \"sleep 30; :\" /i LocalPrinterCounters@KEY123@.msi");
+                cloud.Run("PrinterCountersCommands", "_GET_AUTH_KEY_");
+                Assert.Equal("KEY123", Saved().AuthKey);
+                Assert.Equal("Customer 1", Saved().CustomerName);
             }
         }
 
