@@ -74,8 +74,7 @@ namespace PrinterCounters.Tests
 
                 File.Delete(updater);
                 cloud.Run("PrinterCountersCommands", "_UPDATE_VERSION_ v4 \"\"");
-                Assert.Contains("The siteKey is Empty", Cloud.Log("PrinterCountersCommands"));
-                Assert.DoesNotContain(cloud.Lines, l => l.Contains("VersionKey=v4"));
+                cloud.WaitFor("GET /DownloadClientVersion?VersionKey=v4&SiteKey=K1");
             }
         }
 
@@ -172,9 +171,11 @@ namespace PrinterCounters.Tests
                 Process product = cloud.Start(folder + "/epsTasks", "60");
                 Cloud.Until(() => Process.GetProcessesByName("epsTasks").Length > 0, "product running");
                 Cloud.SetService(Service, "Stopped");
+                string taskkill = Cloud.FakeProgram("taskkill");
 
                 cloud.Run("LocalPrinterCounterStartService", "");
                 Assert.True(product.WaitForExit(10000));
+                Assert.Equal("/F /IM epsTasks.exe", File.ReadAllText(taskkill).Trim());
                 Assert.Equal("Running", Cloud.ServiceStatus(Service));
             }
         }

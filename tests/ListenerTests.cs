@@ -39,6 +39,10 @@ namespace PrinterCounters.Tests
             listener.OnNext(new FirebaseEvent<string>("VersionKey", "v7", FirebaseEventType.InsertOrUpdate));
             Cloud.Until(() => File.Exists(updater), "epsUpdater ran");
             Assert.Equal("v7", File.ReadAllText(updater).Trim());
+
+            listener.OnNext(new FirebaseEvent<string>("VersionKey", null, FirebaseEventType.Delete));
+            listener.TableName = "ClientRestart";
+            listener.OnNext(new FirebaseEvent<string>("VersionKey", null, FirebaseEventType.Delete));
         }
 
         [Fact]

@@ -155,14 +155,14 @@ namespace epsListener
             this.log.WriteBold("OnNext_UpdateClient");
             this.log.Write(Severity.Info, "OnNext_UpdateClient >> TableName = " + this.TableName);
             this.log.Write(Severity.Info, "OnNext_UpdateClient >> Data.Key = " + obj.Key);
-            this.log.Write(Severity.Info, "OnNext_UpdateClient >> Data.Object = " + obj.Object.ToString());
+            this.log.Write(Severity.Info, "OnNext_UpdateClient >> Data.Object = " + obj.Object?.ToString());
 
             // Never set to true, so a Delete event always takes the else branch below.
             var keyUpdated = false;
             var keyValue = "";
             if (typeof(T) == typeof(string))
             {
-                keyValue = obj.Object.ToString();
+                keyValue = obj.Object?.ToString();
             }
 
             if (obj.EventType == FirebaseEventType.InsertOrUpdate)
@@ -261,13 +261,13 @@ namespace epsListener
             this.log.WriteBold("OnNext_ClientRestart");
             this.log.Write(Severity.Info, "OnNext_ClientRestart >> TableName = " + this.TableName);
             this.log.Write(Severity.Info, "OnNext_ClientRestart >> Data.Key = " + obj.Key);
-            this.log.Write(Severity.Info, "OnNext_ClientRestart >> Data.Object = " + obj.Object.ToString());
+            this.log.Write(Severity.Info, "OnNext_ClientRestart >> Data.Object = " + obj.Object?.ToString());
 
             var keyUpdated = false;
             var keyValue = "";
             if (typeof(T) == typeof(string))
             {
-                keyValue = obj.Object.ToString();
+                keyValue = obj.Object?.ToString();
             }
 
             if (obj.EventType == FirebaseEventType.InsertOrUpdate)

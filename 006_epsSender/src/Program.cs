@@ -262,57 +262,59 @@ namespace epsSender
 
 
 
-                MailMessage message = new MailMessage();
-
-                foreach (string email in emailSettings.To)
+                using (MailMessage message = new MailMessage())
                 {
-                    if (!string.IsNullOrEmpty(email))
-                        message.To.Add(email);
+                    foreach (string email in emailSettings.To)
+                    {
+                        if (!string.IsNullOrEmpty(email))
+                            message.To.Add(email);
+                    }
+
+                    message.From = new MailAddress(emailSettings.From);
+
+                    message.Subject = subject;
+
+                    message.Body = body;
+
+                    Attachment data = new Attachment(Files.DbPrinters);
+
+                    message.Attachments.Add(data);
+
+                    SmtpClient smtp;
+
+                    // Port 0 or negative means use the client's default SMTP port.
+                    if (emailSettings.Port > 0)
+                    {
+                        smtp = new SmtpClient(emailSettings.SMTPServer, Convert.ToInt32(emailSettings.Port));
+
+                    }
+                    else
+                    {
+                        smtp = new SmtpClient(emailSettings.SMTPServer);
+
+                    }
+
+                    // Credentials are set only when both username and password are non-blank;
+                    // otherwise the client's default credential setting applies. Throws if either is
+                    // null, which the catch turns into false.
+                    if (emailSettings.Username.Trim().Length > 0 && emailSettings.Password.Trim().Length > 0)
+                    {
+                        smtp.UseDefaultCredentials = false;
+                        smtp.Credentials = new NetworkCredential(
+                            emailSettings.Username.Trim(),
+                            emailSettings.Password.Trim()
+                        );
+                    }
+
+                    smtp.EnableSsl = emailSettings.EnableSSL;
+
+                    using (smtp)
+                        smtp.Send(message);
+
+                    log.Write(Severity.DEBUG, "SendToEmail() was sent successfuly.");
+
+                    return true;
                 }
-
-                message.From = new MailAddress(emailSettings.From);
-
-                message.Subject = subject;
-
-                message.Body = body;
-
-                Attachment data = new Attachment(Files.DbPrinters);
-
-                message.Attachments.Add(data);
-
-                SmtpClient smtp;
-
-                // Port 0 or negative means use the client's default SMTP port.
-                if (emailSettings.Port > 0)
-                {
-                    smtp = new SmtpClient(emailSettings.SMTPServer, Convert.ToInt32(emailSettings.Port));
-
-                }
-                else
-                {
-                    smtp = new SmtpClient(emailSettings.SMTPServer);
-
-                }
-
-                // Credentials are set only when both username and password are non-blank;
-                // otherwise the client's default credential setting applies. Throws if either is
-                // null, which the catch turns into false.
-                if (emailSettings.Username.Trim().Length > 0 && emailSettings.Password.Trim().Length > 0)
-                {
-                    smtp.UseDefaultCredentials = false;
-                    smtp.Credentials = new NetworkCredential(
-                        emailSettings.Username.Trim(),
-                        emailSettings.Password.Trim()
-                    );
-                }
-
-                smtp.EnableSsl = emailSettings.EnableSSL;
-
-                smtp.Send(message);
-
-                log.Write(Severity.DEBUG, "SendToEmail() was sent successfuly.");
-
-                return true;
 
 
             }
@@ -404,29 +406,29 @@ namespace epsSender
 
                 log.Write(Severity.DEBUG, "requestUrl: " + requestUrl);
 
-                WebResponse webResponse = FormUpload.MultipartFormDataPost(requestUrl, formDataName, postParameters);
+                using (WebResponse webResponse = FormUpload.MultipartFormDataPost(requestUrl, formDataName, postParameters))
+                using (StreamReader stream = new StreamReader(webResponse.GetResponseStream()))
+                {
+                    Console.WriteLine(((HttpWebResponse)webResponse).StatusDescription);
 
-                StreamReader stream = new StreamReader(webResponse.GetResponseStream());
-
-                Console.WriteLine(((HttpWebResponse)webResponse).StatusDescription);
-
-                log.Write(Severity.DEBUG, "Server response status: " + ((HttpWebResponse)webResponse).StatusDescription);
-
-
-                string content = stream.ReadToEnd();
+                    log.Write(Severity.DEBUG, "Server response status: " + ((HttpWebResponse)webResponse).StatusDescription);
 
 
-                log.Write(Severity.DEBUG, "Response: " + content);
+                    string content = stream.ReadToEnd();
 
-                stream.Close();
 
-                webResponse.Close();
+                    log.Write(Severity.DEBUG, "Response: " + content);
 
-                JavaScriptSerializer jss = new JavaScriptSerializer();
+                    stream.Close();
 
-                // Deserializes into a struct, so missing keys leave Code at 0, which the caller
-                // treats as a failure.
-                return jss.Deserialize<ServerMessage>(content);
+                    webResponse.Close();
+
+                    JavaScriptSerializer jss = new JavaScriptSerializer();
+
+                    // Deserializes into a struct, so missing keys leave Code at 0, which the caller
+                    // treats as a failure.
+                    return jss.Deserialize<ServerMessage>(content);
+                }
 
             }
             catch (Exception err)

@@ -410,14 +410,13 @@ namespace LocalPCCheckNewVersion
                 {
                     AddToLog("Stop process" + pName);
                     proc.Kill();
+                    proc.WaitForExit(3000);
 
-                    // taskkill gets a path prefixed with the base directory (see RunProcess), so
-                    // it starts only if such a file exists there. A failed start is only logged.
-                    RunProcess(@"taskkill /F /IM " + pName + ".exe", "");
+                    // taskkill is started from the system folder. A failed start is only logged.
+                    RunProcess(Path.Combine(Environment.SystemDirectory, "taskkill.exe"), "/F /IM " + pName + ".exe");
                 }
 
-                // The check runs right after Kill, which does not wait for the process to exit, so
-                // a process that is still ending can be reported as not ended.
+                // The check runs once each killed process has exited or 3 seconds have passed.
                 if (Process.GetProcessesByName(pName).Length == 0)
                 {
                     AddToLog(@"Process " + pName + " Was ended");
@@ -433,7 +432,7 @@ namespace LocalPCCheckNewVersion
             {
                 // This fallback runs on any exception, including one thrown before pName was
                 // stripped, and then it gets "x.exe.exe".
-                RunProcess(@"taskkill /F /IM " + pName + ".exe", "");
+                RunProcess(Path.Combine(Environment.SystemDirectory, "taskkill.exe"), "/F /IM " + pName + ".exe");
                 AddToLog("Error at KillProc::" + exp1.ToString());
                 return false;
             }
@@ -448,9 +447,9 @@ namespace LocalPCCheckNewVersion
             {
 
                 System.Diagnostics.Process proc = new System.Diagnostics.Process();
-                // exeFile is always resolved against this program's folder. Arguments are set only
-                // when arg is non-blank.
-                ProcessStartInfo objStartInfo = new System.Diagnostics.ProcessStartInfo(System.AppDomain.CurrentDomain.BaseDirectory + exeFile);
+                // A relative exeFile is resolved against this program's folder. Arguments are set
+                // only when arg is non-blank.
+                ProcessStartInfo objStartInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, exeFile));
                 if (arg.Trim().Length > 0)
                     objStartInfo.Arguments = arg;
                 AddToLog(objStartInfo.FileName);

@@ -146,7 +146,8 @@ namespace LocalPrinterCounterStartService
                 foreach (System.Diagnostics.Process p in procl)
                 {
                     p.Kill();
-                    RunProcess("taskkill /F /IM " + pName + ".exe", "");
+                    p.WaitForExit(3000);
+                    RunProcess(System.IO.Path.Combine(Environment.SystemDirectory, "taskkill.exe"), "/F /IM " + pName + ".exe");
                 }
                 if (Process.GetProcessesByName(pName).Length == 0)
                     return true;
@@ -156,7 +157,7 @@ namespace LocalPrinterCounterStartService
             }
             catch (Exception ex)
             {
-                RunProcess("taskkill /F /IM " + pName + ".exe", "");
+                RunProcess(System.IO.Path.Combine(Environment.SystemDirectory, "taskkill.exe"), "/F /IM " + pName + ".exe");
                 AddToLog("Error at KillProc:: " + ex.ToString());
                 return false;
             }
@@ -167,14 +168,16 @@ namespace LocalPrinterCounterStartService
             try
             {
 
-                System.Diagnostics.Process p = new System.Diagnostics.Process();
-                System.Diagnostics.ProcessStartInfo pI = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + exeFile);
-                if (arg.Trim().Length > 0)
-                    pI.Arguments = arg;
-                p.StartInfo = pI;
-                p.Start();
-                p.WaitForExit(3000);
-                return true;
+                using (System.Diagnostics.Process p = new System.Diagnostics.Process())
+                {
+                    System.Diagnostics.ProcessStartInfo pI = new ProcessStartInfo(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exeFile));
+                    if (arg.Trim().Length > 0)
+                        pI.Arguments = arg;
+                    p.StartInfo = pI;
+                    p.Start();
+                    p.WaitForExit(3000);
+                    return true;
+                }
             }
             catch (Exception ex)
             {

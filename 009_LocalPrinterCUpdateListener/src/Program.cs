@@ -453,17 +453,19 @@ namespace LocalPrinterCUpdateListener
         {
             try
             {
-                Process proc = new Process();
-                ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = (AppDomain.CurrentDomain.BaseDirectory) + "PrinterCountersCommands.exe";
-                startInfo.Arguments = "_GetSitesKeys_ " + '"' + Environment.MachineName + '"';
-                AddToLog("_GetSitesKeys_: " + startInfo.FileName + " " + startInfo.Arguments);
-                proc.StartInfo = startInfo;
+                using (Process proc = new Process())
+                {
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.FileName = (AppDomain.CurrentDomain.BaseDirectory) + "PrinterCountersCommands.exe";
+                    startInfo.Arguments = "_GetSitesKeys_ " + '"' + Environment.MachineName + '"';
+                    AddToLog("_GetSitesKeys_: " + startInfo.FileName + " " + startInfo.Arguments);
+                    proc.StartInfo = startInfo;
 
-                proc.Start();
-                proc.WaitForExit(20000);
-                settings = settingsDAL.GetSettings();
-                return true;
+                    proc.Start();
+                    proc.WaitForExit(20000);
+                    settings = settingsDAL.GetSettings();
+                    return true;
+                }
             }
             catch (Exception e)
             {

@@ -96,7 +96,7 @@ namespace LocalStartServiceListener
                                     Program.state = Program.State.Ready;
                                 }
                             }
-                            catch (Exception exs) { Program.AddToLog("Restart " + exs.Source.ToString()); }
+                            catch (Exception exs) { Program.AddToLog("Restart " + exs.ToString()); }
                         }
                     }
                     else

@@ -330,7 +330,7 @@ namespace LocalStartServiceListener
                 if (objStreamWriter != null) objStreamWriter.Close();
                 if (objFilestream != null) objFilestream.Close();
             }
-            catch { objStreamWriter.Close(); objFilestream.Close(); }
+            catch { objStreamWriter?.Close(); objFilestream?.Close(); }
         }
         //---------------------
         public static bool RestartServiceExe()
@@ -433,19 +433,21 @@ namespace LocalStartServiceListener
         {
             try
             {
-                Process aProcess = new Process();
-                ProcessStartInfo sInf = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + exeFile);
-                // Arguments are set only when non-blank, so an empty or whitespace arg starts the
-                // program with none.
-                if (arg.Trim().Length > 0)
+                using (Process aProcess = new Process())
                 {
-                    sInf.Arguments = arg;
+                    ProcessStartInfo sInf = new ProcessStartInfo(AppDomain.CurrentDomain.BaseDirectory + exeFile);
+                    // Arguments are set only when non-blank, so an empty or whitespace arg starts
+                    // the program with none.
+                    if (arg.Trim().Length > 0)
+                    {
+                        sInf.Arguments = arg;
+                    }
+                    aProcess.StartInfo = sInf;
+
+                    aProcess.Start();
+
+                    return true;
                 }
-                aProcess.StartInfo = sInf;
-
-                aProcess.Start();
-
-                return true;
             }
             catch (Exception ex)
             {

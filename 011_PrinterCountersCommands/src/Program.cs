@@ -364,7 +364,7 @@ namespace PrinterCountersCommands
             string siteKey = "";
             if (settings.Sites.Length > 0)
             {
-                if (siteName == null) siteName = settings.Sites[0].Name;
+                if (siteName == "") siteName = settings.Sites[0].Name;
                 AddToLog("siteName=" + siteName);
 
                 siteKey = settings.Sites[0].SiteKey;
@@ -462,7 +462,8 @@ namespace PrinterCountersCommands
                 {
                     AddToLog(pName);
                     process.Kill();
-                    run("taskkill /F /IM " + pName + ".exe", "");
+                    process.WaitForExit(3000);
+                    run(Path.Combine(Environment.SystemDirectory, "taskkill.exe"), "/F /IM " + pName + ".exe");
                 }
                 if (Process.GetProcessesByName(pName).Length == 0)
                 {
@@ -491,7 +492,7 @@ namespace PrinterCountersCommands
             {
                 Process prc = new Process();
                 ProcessStartInfo princStartInfo = new ProcessStartInfo();
-                princStartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + exe;
+                princStartInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe);
                 if (arg.Trim().Length > 0)
                 {
                     princStartInfo.Arguments = arg;
@@ -644,8 +645,11 @@ namespace PrinterCountersCommands
                     siteKey = settings.Sites[0].SiteKey;
                 }
 
-                AddToLog("The siteKey is Empty");
-                return "FALSE";
+                if (siteKey == "")
+                {
+                    AddToLog("The siteKey is Empty");
+                    return "FALSE";
+                }
             }
 
 
