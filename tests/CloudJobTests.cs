@@ -156,6 +156,11 @@ namespace PrinterCounters.Tests
                 cloud.WaitFor("GET /CreateCustomer?");
                 cloud.WaitFor("GET /CreateSite?");
 
+                var other = new Settings { AuthKey = "U1", CustomerName = "Customer 1&Co", Sites = new[] { new Site("Shop#2") } };
+                new ServerDAL(new Log("Test"), other).ValidSettings(other);
+                Assert.NotEqual(settings.CustomerKey, other.CustomerKey);
+                Assert.NotEqual(settings.Sites[0].SiteKey, other.Sites[0].SiteKey);
+
                 settings.AuthKey = "";
                 var error = Assert.Throws<Exception>(() => server.ValidSettings(settings));
                 Assert.StartsWith("ERROR 404:", error.Message);

@@ -36,6 +36,9 @@ namespace PrinterCounters.Tests
             Assert.Contains("History Cleared !!", lines[0]);
             Assert.Equal("record 902", lines[1]);
             Assert.Contains("last", lines[100]);
+
+            new Log("T", folder + "/sub/s.log").Write("forward slashes");
+            Assert.Contains("forward slashes", File.ReadAllText(folder + "/sub/s.log"));
         }
     }
 
@@ -166,6 +169,11 @@ namespace PrinterCounters.Tests
             Scheduler alive = dal.GetSettings(true).SchedulerTasks[(int)TaskTypeEnum.Alive];
             Assert.InRange((DateTime.Now - DateTime.ParseExact(alive.LastRun, Validator.DateTimeDigitFormat, null)).TotalMinutes, 0, 2);
             Assert.False(dal.UpdateLastRun("unknown.exe", Arguments.NULL));
+
+            settings = dal.GetSettings();
+            settings.SchedulerTasks[(int)TaskTypeEnum.Listener].Arguments = null;
+            dal.Save(settings);
+            Assert.True(dal.UpdateLastRun(Files.ExeListener, Arguments.Listener));
         }
 
         [Fact]

@@ -26,9 +26,10 @@ namespace epsLog
 	}
 	public static string FullDateTime
 	{
-	  // Date and Time each read the clock, so near midnight the two halves can come from different
-	  // days.
-	  get{ return Date + " " + Time; }
+	  get{
+	  DateTime now = DateTime.Now;
+	  return now.ToString(Format.DateFormat) + " " + now.ToString(Format.TimeFormat);
+	  }
 	}
 	public static string FullDateTimeInt
 	{

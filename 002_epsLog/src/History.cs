@@ -14,8 +14,7 @@ namespace epsLog
 	public static bool ClearOLD(string modelName, string file, int maxRecords)
 	{
 	  try {
-		// GetTempFileName creates an empty file, so a temp file is left behind on the early
-		// returns below.
+		// GetTempFileName creates an empty file, so each early return below deletes it.
 		string tempFile = Path.GetTempFileName();
 		int linesLength = 0;
 		bool saveToTemp = false;
@@ -41,11 +40,13 @@ namespace epsLog
 			  }
 			} else {
 				new LogItem(modelName,Severity.WARNING,"The process cannot access the log file, it is being used by another process.").WriteLine();
+			  File.Delete(tempFile);
 			  return false;
 			}
 		}
 		catch(Exception e){
 		  new LogItem(modelName,Severity.ERROR,"ERR_Clear_Read: " + e.Message).WriteLine();
+		  File.Delete(tempFile);
 		  return false;
 		}
 
@@ -69,6 +70,7 @@ namespace epsLog
 				else
 			{
 				new LogItem(modelName,Severity.WARNING,"The process cannot access the log file, it is being used by another process.").WriteLine();
+				File.Delete(tempFile);
 				return false;						  
 			}
 			}catch(Exception e){

@@ -23,10 +23,10 @@ namespace epsLog
 	if (String.IsNullOrEmpty(LogFile))
 	  return "";
 	try {
-	  int lastIndex = LogFile.LastIndexOf('\\');
+	  int lastIndex = LogFile.LastIndexOfAny(new[] { '\\', '/' });
 	  if (lastIndex >= 0)
 	    return LogFile.Substring(0, lastIndex);
-	  return ""; 
+	  return "."; 
 	}
 	catch (Exception e)
 	{
@@ -218,7 +218,9 @@ namespace epsLog
       int line = 0;
       line = 1;
       try {
-      ClearHistory ();
+      LogItem cleared = ClearHistory ();
+      if (cleared.Severity == Severity.ERROR)
+	cleared.WriteLine ();
 
       try {
 	readWriteLock.EnterWriteLock ();

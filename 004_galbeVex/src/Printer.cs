@@ -328,14 +328,17 @@ namespace galbeVex
                 if (prop.PropertyType == typeof(string))
                 {
                     string newValue = (value == null) ? "" : value.ToString();
+                    prop.SetValue(this, newValue, null);
                 }
                 else if (prop.PropertyType == typeof(int))
                 {
                     int newValue = (value == null) ? -1 : (int)value;
+                    prop.SetValue(this, newValue, null);
                 }
                 else if (prop.PropertyType == typeof(bool))
                 {
                     bool newValue = (value == null) ? false : (bool)value;
+                    prop.SetValue(this, newValue, null);
                 }
             }
         }

@@ -161,9 +161,9 @@ namespace lanmeNex
                 // SavePrinters writes it again. This move does not take readWriteLock.
                 File.Move(zalvatiaFiles.DbPrinters, zalvatiaFiles.DbPrintersKept);
             }
-            catch
+            catch (Exception ex)
             {
-                log.Write(epsLog.Severity.Warning, "Unable to delete existing file " + zalvatiaFiles.DbPrintersKept);
+                log.Write(epsLog.Severity.Warning, "Unable to keep " + zalvatiaFiles.DbPrinters + " as " + zalvatiaFiles.DbPrintersKept + ": " + ex.Message);
             }
         }
         

@@ -156,16 +156,16 @@ namespace lanmeNex
                         requestParams = "GetDealerKey?UID=" + settings.AuthKey;
                         break;
                     case "GetCustomerKey":
-                        requestParams = "GetCustomerKey?DealerKey=" + settings.DealerKey + "&CustomerName=" + settings.CustomerName;
+                        requestParams = "GetCustomerKey?DealerKey=" + settings.DealerKey + "&CustomerName=" + WebUtility.UrlEncode(settings.CustomerName);
                         break;
                     case "CreateCustomer":
-                        requestParams = "CreateCustomer?DealerKey=" + settings.DealerKey + "&CustomerName=" + settings.CustomerName;
+                        requestParams = "CreateCustomer?DealerKey=" + settings.DealerKey + "&CustomerName=" + WebUtility.UrlEncode(settings.CustomerName);
                         break;
                     case "GetSiteKey":
-                        requestParams = "GetSiteKey?DealerKey=" + settings.DealerKey + "&CustomerKey=" + settings.CustomerKey + "&SiteName=" + settings.Sites[0].Name;
+                        requestParams = "GetSiteKey?DealerKey=" + settings.DealerKey + "&CustomerKey=" + settings.CustomerKey + "&SiteName=" + WebUtility.UrlEncode(settings.Sites[0].Name);
                         break;
                     case "CreateSite":
-                        requestParams = "CreateSite?DealerKey=" + settings.DealerKey + "&CustomerKey=" + settings.CustomerKey + "&SiteName=" + settings.Sites[0].Name;
+                        requestParams = "CreateSite?DealerKey=" + settings.DealerKey + "&CustomerKey=" + settings.CustomerKey + "&SiteName=" + WebUtility.UrlEncode(settings.Sites[0].Name);
                         break;
                 }
 
@@ -185,29 +185,31 @@ namespace lanmeNex
                     WebRequest request = WebRequest.Create(requestUrl);
 
                     log.Write(Severity.Info, "request.GetResponse()");
-                    WebResponse response = request.GetResponse();
+                    using (WebResponse response = request.GetResponse())
+                    {
+                        log.Write(Severity.Info, "StreamReader(response.GetResponseStream())");
+                        using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+                        {
+                            // The cast assumes an http or https URL. Any other scheme throws here and
+                            // returns Code -1.
+                            log.Write(Severity.Info, "StatusDescription = " + ((HttpWebResponse)response).StatusDescription);
+                            log.Write(Severity.Success, "Server response status: " + ((HttpWebResponse)response).StatusDescription);
 
-                    log.Write(Severity.Info, "StreamReader(response.GetResponseStream())");
-                    StreamReader reader = new StreamReader(response.GetResponseStream());
+                            // Get the response.
+                            string serverResponse = reader.ReadToEnd();
+                            log.Write(Severity.Info, "serverResponse length = " + serverResponse.Length);
 
-                    // The cast assumes an http or https URL. Any other scheme throws here and
-                    // returns Code -1.
-                    log.Write(Severity.Info, "StatusDescription = " + ((HttpWebResponse)response).StatusDescription);
-                    log.Write(Severity.Success, "Server response status: " + ((HttpWebResponse)response).StatusDescription);
+                            // Close the response.
+                            reader.Close();
 
-                    // Get the response.
-                    string serverResponse = reader.ReadToEnd();
-                    log.Write(Severity.Info, "serverResponse length = " + serverResponse.Length);
-
-                    // Close the response.
-                    reader.Close();
-
-                    // Parse server response
-                    var serializer = new JavaScriptSerializer();
-                    log.Write(Severity.Info, "Deserialize<ServerMessage>(serverResponse)");
-                    // Fields missing from the JSON keep their defaults, Code 0 and Message null,
-                    // which ValidSettings rejects as not 200.
-                    return serializer.Deserialize<ServerMessage>(serverResponse);
+                            // Parse server response
+                            var serializer = new JavaScriptSerializer();
+                            log.Write(Severity.Info, "Deserialize<ServerMessage>(serverResponse)");
+                            // Fields missing from the JSON keep their defaults, Code 0 and Message null,
+                            // which ValidSettings rejects as not 200.
+                            return serializer.Deserialize<ServerMessage>(serverResponse);
+                        }
+                    }
                 }
                 else
                 {

@@ -158,7 +158,7 @@ namespace lanmeNex
                                 // stamped whatever its Arguments.
                                 if (args != Arguments.NULL)
                                 {
-                                    if (settings.SchedulerTasks[i].Arguments.ToUpper() == args.ToString().ToUpper())
+                                    if (settings.SchedulerTasks[i].Arguments?.ToUpper() == args.ToString().ToUpper())
                                     {
                                         settings.SchedulerTasks[i].LastRun = lastRun;
                                     }
@@ -504,6 +504,7 @@ namespace lanmeNex
                         log.Write(ex);
                     }
                 }
+                regKey.Close();
             }
             else
             {
@@ -536,13 +537,13 @@ namespace lanmeNex
                 log.Write(Severity.Debug, "key.SetValue(" + ExePath + " , " + lastRun + ")");
                 key.Close();
 
-                // The second key is never closed.
                 key = Registry.LocalMachine.CreateSubKey("Software\\WOW6432Node\\Fendalin\\LocalPrinterCounters");
                 log.Write(Severity.Info, "Registry.LocalMachine.CreateSubKey: " + key.Name);
 
                 //Add task with exist DT
                 key.SetValue(ExePath, lastRun);
                 log.Write(Severity.Debug, "key.SetValue(" + ExePath + " , " + lastRun + ")");
+                key.Close();
 
                 log.Write(Severity.Info, "SettingsDAL().InitDefaultRegistry() ... Finished");
                 return true;

@@ -42,6 +42,7 @@ namespace lanmeNex
                 }
 
                 ret.Add(usbInfo);
+                device.Dispose();
             }
 
             collection.Dispose();

@@ -34,7 +34,7 @@ namespace System.Management
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class ManagementBaseObject
+    public class ManagementBaseObject : IDisposable
     {
         internal ManagementBaseObject(IEnumerable<PropertyData> properties) => Properties = new PropertyDataCollection(properties);
 
@@ -44,6 +44,8 @@ namespace System.Management
         public object GetPropertyValue(string propertyName) => Properties[propertyName].Value;
 
         public PropertyDataCollection Properties { get; }
+
+        public void Dispose() { }
     }
 
     public class ManagementObject : ManagementBaseObject
