@@ -333,12 +333,10 @@ namespace galbeVex
                 else if (prop.PropertyType == typeof(int))
                 {
                     int newValue = (value == null) ? -1 : (int)value;
-                    prop.SetValue(this, newValue, null);
                 }
                 else if (prop.PropertyType == typeof(bool))
                 {
                     bool newValue = (value == null) ? false : (bool)value;
-                    prop.SetValue(this, newValue, null);
                 }
             }
         }
